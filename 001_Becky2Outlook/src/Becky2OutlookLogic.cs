@@ -98,16 +98,16 @@ namespace Becky2Outlook
 			Microsoft.Office.Interop.Outlook.OlDefaultFolders folder_type = Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderInbox;
 			switch (bkType)
 			{
-				case CsBecky.EBeckyFolderType.Draft:
+				case CsBecky.EBeckyFolderType.EBFT_DRAFT:
 					folder_type = Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderDrafts;
 					break;
-				case CsBecky.EBeckyFolderType.Outbox:
+				case CsBecky.EBeckyFolderType.EBFT_OUTBOX:
 					folder_type = Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderOutbox;
 					break;
-				case CsBecky.EBeckyFolderType.SendBox:
+				case CsBecky.EBeckyFolderType.EBFT_SENT:
 					folder_type = Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail;
 					break;
-				case CsBecky.EBeckyFolderType.Trash:
+				case CsBecky.EBeckyFolderType.EBFT_TRASH:
 					folder_type = Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderDeletedItems;
 					break;
 			}
@@ -250,13 +250,13 @@ namespace Becky2Outlook
 				try
 				{
 					logic.onStartup(application);
+					logic.Application_Startup();
 				}
 				catch (Exception ex)
 				{
 					AddinLogic.LocalLog?.WriteLine("ThisAddIn_Startup ex: " + ex.Message);
-					// "throw ex" resets the stack trace to this frame. The exception still reaches
-					// the caller after being logged.
-					throw ex;
+					// The exception still reaches the caller after being logged.
+					throw;
 				}
 			}
 		}
@@ -275,6 +275,7 @@ namespace Becky2Outlook
 			// initialization are not missed.
 			this.OnLicenseInitialized += onLicenseInitialized;
 			this.OnLicenseChanged += onLicenseChanged;
+			this.OnLicenseChanged += LicenseConditionChanged;
 			this.OnInformationChanged += onInformationChanged;
 
 			this.InitializeLogic(this.getLcid());

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using SsOutlook;
 using SsSettings;
 using Seal;
+using Slogger = Seal.Slogger;
 using Sealed;
 using CsBecky;
 using Outlook = Microsoft.Office.Interop.Outlook;
@@ -74,7 +75,7 @@ namespace Becky2Outlook
 
 			// Any run type below ERUN_SYSTEM caps the import at MaxAddressbookConvert; a
 			// LimitedVolume of 0 means no cap.
-			if (PassportInfo.RunType < ERUN_TYPE.ERUN_SYSTEM)
+			if (PassportInfo.RunType < ELicenseRunType.ERUN_SYSTEM)
 			{
 				// 制限がかかる
 				this.processData.LimitedVolume = Logic.MaxAddressbookConvert;
@@ -114,9 +115,8 @@ namespace Becky2Outlook
 			//メンバーの検出
 			foreach(TreeNode node in parent.Nodes)
 			{
-				// Only checked nodes are counted, and the walk does not go below an unchecked
-				// node, so the total can differ from the import, which enters unchecked parents
-				// that have checked descendants.
+				// Only checked nodes are counted, and the walk also goes below an unchecked node,
+				// as the import enters unchecked parents that have checked descendants.
 				if(node.Tag	!= null && node.Checked)
 				{
 					AddressGroup group	= node.Tag as AddressGroup;
@@ -124,9 +124,9 @@ namespace Becky2Outlook
 					{
 						this.processData.TotalVolume += group.Members.Count;
 					}
-					//フォルダを検出する
-					this.countVolumesInNode(node);
 				}//if node.Tag
+				//フォルダを検出する
+				this.countVolumesInNode(node);
 			}//foreach node
 		}
 
@@ -453,7 +453,7 @@ namespace Becky2Outlook
 								// Tag for writing contacts.
 								if(foundFolder != iFolder)
 								{
-									Marshal.ReleaseComObject(iFolder);
+									Globals.ReleaseComObject(iFolder);
 								}
 							}
 						}
@@ -657,7 +657,7 @@ namespace Becky2Outlook
 						// the caller cancels the run.
 						contactItem.Delete();
 						// 現在使用していないポインタを解放する
-						Marshal.ReleaseComObject(contactItem);
+						Globals.ReleaseComObject(contactItem);
 					}
 					catch(Exception ex)
 					{
@@ -738,7 +738,7 @@ namespace Becky2Outlook
 			{
 				if(contactItem != null)
 				{
-					Marshal.ReleaseComObject(contactItem);
+					Globals.ReleaseComObject(contactItem);
 				}
 			}
 			//処理の継続

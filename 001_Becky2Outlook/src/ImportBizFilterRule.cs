@@ -13,7 +13,6 @@ using SsSettings;
 using SsOutlook;
 using SsOutlook.BizFilter;
 using SsModelDefine;
-using SsWindowsForms;
 using Microsoft.Office.Interop.Outlook;
 
 namespace Becky2Outlook
@@ -93,7 +92,7 @@ namespace Becky2Outlook
             LicenseInfo li = new LicenseInfo();
             ((this.Logic) as Becky2OutlookLogic).LicenseInspector.Check(ref li);
             // Runs below TRY_2 get a cap on converted rules; a LimitedVolume of 0 means no cap.
-            if (li.RunType < ERunType.TRY_2)
+            if (li.RunType < ELicenseRunType.TRY_2)
             {
                 this.processData.LimitedVolume = ((this.Logic) as Becky2OutlookLogic).MaxRuleConvert;
             }
@@ -154,9 +153,9 @@ namespace Becky2Outlook
             }
             finally
             {
-                if (null != olInbox) Marshal.ReleaseComObject(olInbox);
-                if (null != olOutbox) Marshal.ReleaseComObject(olOutbox);
-                if (null != deliveryStore) Marshal.ReleaseComObject(deliveryStore);            
+                if (null != olInbox) SsOutlook.Globals.ReleaseComObject(olInbox);
+                if (null != olOutbox) SsOutlook.Globals.ReleaseComObject(olOutbox);
+                if (null != deliveryStore) SsOutlook.Globals.ReleaseComObject(deliveryStore);            
             }
         }
         /// <summary>
@@ -251,7 +250,7 @@ namespace Becky2Outlook
                 // A stored "skip" choice applies without asking. The dialog is shown only when no
                 // choice is stored yet and a rule for this folder already exists.
                 bool skip_rule = ConfirmOverwriteRule == ImportRule.EBehaviorOverwriteRule.EBDC_SKIP;
-                if (null != found && ConfirmOverwriteRule == EBehaviorOverwriteRule.EBDC_NONE)
+                if (null != found && ConfirmOverwriteRule == EBehaviorOverwriteRule.EBDC_CONFIRM)
                 {
                     ((ImportRuleForm)this.ParentForm).ConfirmOverwriteBizFilterRule(found.Name,
                                     this.ImportType, ref skip_rule);
@@ -304,7 +303,7 @@ namespace Becky2Outlook
             {
                 // The COM folder is released after _FolderInfo and _TargetFolder are built from
                 // it.
-                if (null != olFolder) Marshal.ReleaseComObject(olFolder);
+                if (null != olFolder) SsOutlook.Globals.ReleaseComObject(olFolder);
             }
             return !this.Terminated;
         }
@@ -346,9 +345,8 @@ namespace Becky2Outlook
             foreach (var fitem in fitems)
             {
                 if (null == fitem) continue;
-                // Because of the 0 < test, "$X" only counts when it is not at the very start of
-                // the command.
-                if (0 < fitem.Command.IndexOf("$X", StringComparison.OrdinalIgnoreCase))
+                // "$X" anywhere in the command, the start included, disables the rule.
+                if (0 <= fitem.Command.IndexOf("$X", StringComparison.OrdinalIgnoreCase))
                 {
                     // ルールを無効化
                     enabled = false;
@@ -446,8 +444,8 @@ namespace Becky2Outlook
         {
             _Condition bkFilter = new _Condition();
             bkFilter.ComparisonType = EStrComparisonType.EQUAL;
-            // nodes[2] is read without a length check. Fewer than three nodes throws, and the
-            // caller's catch turns that into a failed line.
+            // A line with only two fields has no flags.
+            if (nodes.Length < 3) nodes = new string[] { nodes[0], nodes[1], "" };
             if (0 <= nodes[2].IndexOf('W'))
             {
                 bkFilter.ComparisonType = EStrComparisonType.CONTAINS;

@@ -6,7 +6,6 @@ using CsBecky;
 using SsSettings;
 using SsOutlook;
 using SsModelDefine;
-using SsWindowsForms;
 using Seal;
 using Seal.Slogger;
 using Sealed;
@@ -51,7 +50,7 @@ namespace Becky2Outlook
             ((this.Logic) as Becky2OutlookLogic).LicenseInspector.Check(ref li);
             // Runs below TRY_2 cap the number of converted folders; a LimitedVolume of 0 means no
             // cap.
-            if (li.RunType < ERunType.TRY_2)
+            if (li.RunType < ELicenseRunType.TRY_2)
             {
                 this.processData.LimitedVolume = ((this.Logic) as Becky2OutlookLogic).MaxFolderConvert;
             }
@@ -262,9 +261,9 @@ namespace Becky2Outlook
                     CancelExit();
                     return;
                 }
-                // Newly created folders count toward progress even when only a descendant is
-                // checked, so that count can run past TotalVolume.
-                if (false == this.progressStep(1))
+                // Like an existing folder, a new one counts toward progress only when the user
+                // checked it.
+                if (bkFolder.Checked && false == this.progressStep(1))
                 {
                     this.Terminated = true;
                 }

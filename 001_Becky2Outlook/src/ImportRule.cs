@@ -43,7 +43,7 @@ namespace Becky2Outlook
             Sealed.LicenseInfo info = new Sealed.LicenseInfo();
             base.Logic.LicenseInspector.Check(ref info);
             // Only runs below Registered get a cap. A LimitedVolume of 0 means no limit applies.
-            if (info.RunType < Sealed.ERunType.Registered)
+            if (info.RunType < Sealed.ELicenseRunType.Registered)
                 processData.LimitedVolume = base.Logic.MaxRuleConvert;
 
             progressStep(0);
@@ -230,7 +230,7 @@ namespace Becky2Outlook
                     finally
                     {
                         ++index;
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(rule);
+                        SsOutlook.Globals.ReleaseComObject(rule);
                     }
                 }
             }
@@ -276,7 +276,7 @@ namespace Becky2Outlook
                     // other child, including any that threw, is released here.
                     if (child != folder)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(child);
+                        SsOutlook.Globals.ReleaseComObject(child);
                     }
                 }
             }
@@ -386,9 +386,9 @@ namespace Becky2Outlook
             finally
             {
                 if (parent != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(parent);
+                    SsOutlook.Globals.ReleaseComObject(parent);
                 if (folder != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+                    SsOutlook.Globals.ReleaseComObject(folder);
                 parent = null;
                 folder = null;
             }
@@ -416,7 +416,7 @@ namespace Becky2Outlook
                 skipRuleNode(child, ref count);
         }
 
-        private bool addCondition(ref Outlook.RuleConditions conditions, ref Outlook.RuleConditions exceptions, TreeNode parent, ref String errmsg)
+        internal bool addCondition(ref Outlook.RuleConditions conditions, ref Outlook.RuleConditions exceptions, TreeNode parent, ref String errmsg)
         {
             bool retVal = true;
             // Each tree level adds one space of indentation to the log line.
@@ -504,9 +504,9 @@ namespace Becky2Outlook
             finally
             {
                 if (addrCondition != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(addrCondition);
+                    SsOutlook.Globals.ReleaseComObject(addrCondition);
                 if (textCondition != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(textCondition);
+                    SsOutlook.Globals.ReleaseComObject(textCondition);
             }
 
             return retVal;
@@ -630,11 +630,11 @@ namespace Becky2Outlook
             Terminated = true;
             // These are released when the run ends, whether it succeeded or was cancelled.
             if (StoreRootFolder != null)
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(StoreRootFolder);
+                SsOutlook.Globals.ReleaseComObject(StoreRootFolder);
             if (StoreRules != null )
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(StoreRules);
+                SsOutlook.Globals.ReleaseComObject(StoreRules);
             if (SessionStore != null)
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(SessionStore);
+                SsOutlook.Globals.ReleaseComObject(SessionStore);
         }
         #endregion
 

@@ -22,9 +22,9 @@ namespace CsBecky
 			FMailBoxProperty = this.getMailBoxProperty(folder, index);
 			Enable = (FMailBoxProperty != null);
 
-			// MbFolder reads prop.Account.Name, so this needs a non-null FMailBoxProperty; a
-			// mailbox whose settings failed to load cannot get past this line.
-			MbFolder = new BMailBoxFolder(FMailBoxProperty, folder);
+			// MbFolder reads prop.Account.Name, so it is built only when the settings loaded; a
+			// mailbox whose settings failed keeps MbFolder null.
+			if (FMailBoxProperty != null) MbFolder = new BMailBoxFolder(FMailBoxProperty, folder);
 
 			// A missing filter file leaves the filter null rather than an empty one, so callers
 			// must check it before use.

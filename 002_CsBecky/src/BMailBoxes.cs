@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using Seal.Win32;
 using System.IO;
 using System.Collections.Generic;
-using Seal.Info;
 using System.Text;
 
 namespace CsBecky

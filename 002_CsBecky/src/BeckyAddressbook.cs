@@ -484,13 +484,11 @@ namespace CsBecky
             try
             {
                 List<byte> line = new List<byte>();
-                foreach (byte d in data)
+                foreach (byte d in new List<byte>(data) { 0x0d })
                 {
-                    // Lines end at CR; LF bytes are dropped, so CRLF and bare CR both work but a
-                    // file using only LF is read as one line, and a final line with no CR is lost.
-                    if (d == 0x0a)
-                        continue;
-                    if (d == 0x0d)
+                    // Lines end at CR or LF; CRLF leaves an empty line, which is skipped, so it ends
+                    // one line. The CR added after the data keeps a final line that has no end.
+                    if (d == 0x0d || d == 0x0a)
                     {
                         if (0 < line.Count)
                         {

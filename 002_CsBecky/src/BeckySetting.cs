@@ -20,11 +20,11 @@ namespace CsBecky
         // Copy constructor.
         public BeckySetting(BeckySetting src)
         {
+            VersionString = src.VersionString;
             Enabled = src.Enabled;
             ActivePlugIns = src.ActivePlugIns;
             DataDir = src.DataDir;
             NoLoadPin = src.NoLoadPin;
-            VersionString = src.VersionString;
         }
 
         private string versionString;
@@ -35,8 +35,8 @@ namespace CsBecky
         public String VersionString
         {
             get {return versionString;}
-            // Enabled follows VersionString, so assigning it also sets Enabled; in the copy
-            // constructor the source's Enabled is overwritten this way.
+            // Enabled follows VersionString, so assigning it also sets Enabled; the copy
+            // constructor therefore assigns it before the source's Enabled.
             set 
             {
                 versionString = value;

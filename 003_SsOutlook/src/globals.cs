@@ -376,9 +376,10 @@ namespace SsOutlook
 
 			try
 			{
-				// Only the FormatException matters. The constructor also accepts forms like "Name
-				// <a@b>", so display-name strings pass as valid.
+				// The constructor also accepts forms like "Name <a@b>", so the address it parses
+				// must be the whole input.
 				var ma = new System.Net.Mail.MailAddress(address);	// もらったアドレスで顕在化できるMailAddressのオブジェクトを生成する
+				if (ma.Address != address) return false;
 			}
 			catch (System.FormatException)
 			{	// おそらくMailAddressに顕在化できなかった場合はここ。
@@ -430,10 +431,11 @@ namespace SsOutlook
 			string _AddinRegistryPath = AddinRegistryPath + addinName;
 
 			// サブキーの取得を試みる
-			RegistryKey subkey = Registry.LocalMachine.OpenSubKey(_AddinRegistryPath);
+			RegistryKey subkey = null;
 
 			try
 			{
+				subkey = Registry.LocalMachine.OpenSubKey(_AddinRegistryPath, true);	// SetValue のため書き込み可で開く (権限がなければ catch へ)
 					if( subkey != null )
 					{
 						subkey.SetValue("LoadBehavior", 2);		// ロードしないで登録状態に戻す
@@ -450,7 +452,7 @@ namespace SsOutlook
 			if (b_result == false)
 			{
 				// サブキーの取得を試みる
-				subkey = Registry.CurrentUser.OpenSubKey(_AddinRegistryPath);
+				subkey = Registry.CurrentUser.OpenSubKey(_AddinRegistryPath, true);	// SetValue のため書き込み可で開く
 
 				// subkeyが取得できた場合、レジストリの設定し、trueで終了
 				try
@@ -516,7 +518,7 @@ namespace SsOutlook
 							b_result = false;
 							break;
 						}
-						finally{ Marshal.ReleaseComObject(comaddin); }
+						finally{ Globals.ReleaseComObject(comaddin); }
 					}
 				}
             }
@@ -524,12 +526,12 @@ namespace SsOutlook
 			{
 				if (comAddins != null)
 				{
-					Marshal.ReleaseComObject(comAddins); comAddins = null;
+					Globals.ReleaseComObject(comAddins); comAddins = null;
 				}
 
 				if (objCOMAddIns != null)
 				{
-					Marshal.ReleaseComObject(objCOMAddIns); objCOMAddIns = null;
+					Globals.ReleaseComObject(objCOMAddIns); objCOMAddIns = null;
 				}
 			}
 
@@ -617,10 +619,12 @@ namespace SsOutlook
 			IntPtr pUnknown = Marshal.GetIUnknownForObject(addrEntry);
 			Guid iidMAPIProp = new Guid(Globals.IID_IMAPIProp);
 			IntPtr pMAPIProp = IntPtr.Zero;
-			// A failed QueryInterface returns early, so the finally below does not run for this
-			// path and pUnknown is not released here.
+			// A failed QueryInterface returns early before the try, so this path releases pUnknown
+			// and uninitializes MAPI itself.
 			if (Marshal.QueryInterface(pUnknown, ref iidMAPIProp, out pMAPIProp) != 0)
 			{
+				Marshal.Release(pUnknown);
+				Globals.MAPIUninitialize();
 				return "";
 			}
 
@@ -692,20 +696,18 @@ namespace SsOutlook
 			// Expects an encoded word shaped like =?charset?B?text?=, which splits into "=",
 			// charset, "B", text and "=". front[1] is the charset and front[3] the Base64 payload.
 			string[] front = subject.Split('?');
-			if (front.Length < 3)
+			if (front.Length < 4)
 			{
 				return subject;
 			}
 
 			byte[] bytes;
-			// Only "B" (Base64) is decoded; any other encoding letter, including lower case,
-			// returns the subject as given.
-			if (front[2] == "B")
+			// Only "B" or "b" (Base64) is decoded; any other encoding letter returns the subject
+			// as given.
+			if (front[2] == "B" || front[2] == "b")
 			{	// Base64で符号化されている
-				// Reaching here needs at least four parts, yet the guard above only checks for
-				// three. A malformed payload makes FromBase64String throw, and this call sits
-				// outside the try below.
-				bytes = Convert.FromBase64String( front[3] );
+				// A malformed payload returns the subject as given.
+				try { bytes = Convert.FromBase64String( front[3] ); } catch (FormatException) { return subject; }
 				if (bytes.Length == 0)
 				{
 					return "";
