@@ -60,7 +60,6 @@ namespace Becky2Outlook.Tests
 				setup?.Invoke(form);
 				((Button)form.Controls["okButton"]).PerformClick();
 			}
-			File.AppendAllText("/tmp/aft.log", log + "\n=====\n" + string.Join(",", names(root(host))) + "\n" + string.Join(",", names(root(host).Folders["受信トレイ"]))+ "\n");
 			return log;
 		}
 
@@ -145,7 +144,7 @@ namespace Becky2Outlook.Tests
 
 					Assert.Contains("14 件のフォルダーを移行しますライセンス制限により、最大10件まで処理されます。", log);
 					Assert.Contains("処理を中止しました", log);
-					Assert.InRange(root(host).Folders.Count - before, 10, 11);
+					Assert.Equal(10, root(host).Folders.Count - before);
 				}
 			}
 			finally

@@ -35,9 +35,11 @@ namespace Becky2Outlook.Tests
 			host.Logic.BeckyGlobalSettings.Setting.DataDir = dataDir;
 			host.Logic.BeckyGlobalSettings.Setting.VersionString = "2.75";
 			string log = null;
+			bool next = false;
 			using (AddinHost.Answer(f =>
 			{
-				if (f is ContactForm) { options?.Invoke(f); click(f, "okButton"); }
+				// 次へ opens the import window modally: clicked outside the timer's tick
+				if (f is ContactForm) { if (!next) { next = true; options?.Invoke(f); f.BeginInvoke(new Action(() => click(f, "okButton"))); } }
 				else if (f is ImportAddrbookForm i) { if (!i.Finished) i.Start(); else { log = i.LogText; i.Close(); } }
 				else if (f is ConfirmDialog) click(f, "choice" + (f.Controls.ContainsKey("choice4") ? duplicate(f) : 1));
 				else f.DialogResult = DialogResult.Yes;

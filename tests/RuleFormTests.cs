@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -11,15 +12,15 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 namespace Becky2Outlook.Tests
 {
 	/// <summary>
-	/// The sorting-rule wizards run from the ribbon's entry point (ruleWizard) on a Becky! mailbox
-	/// made in a temp folder, into the stand-in's rules and the Biz Filter rule files.
+	/// The rule wizards run from ruleWizard on a Becky! mailbox in a temp folder, into the stand-in's
+	/// rules and the Biz Filter rule files.
 	/// </summary>
 	public class RuleFormTests : IDisposable
 	{
 		readonly AddinHost host = new AddinHost();
 		readonly string becky = Path.Combine(Path.GetTempPath(), "b2o-rule-" + Guid.NewGuid().ToString("N"));
 		readonly string[] newDirs;
-		Outlook.Store Store { get { return host.Application.Session.DefaultStore; } }
+		Outlook.Store Store => host.Application.Session.DefaultStore;
 
 		public RuleFormTests()
 		{
@@ -54,18 +55,20 @@ namespace Becky2Outlook.Tests
 		static string Block(string folder, params string[] lines) => "!M:test.mb\\" + folder + "\r\n" + string.Concat(lines.Select(l => l + "\r\n"));
 
 		/// <summary>
-		/// Runs the wizard: every MessageBox Yes (the save question: save), creation "すべて作成",
-		/// overwrite answered with choice overwrite; pick may uncheck nodes. Returns the import log.
+		/// Runs the wizard (MessageBoxes Yes but save, "すべて作成", overwrite choice; pick may uncheck
+		/// nodes) and returns the import log.
 		/// </summary>
 		string Run(EImportType type, int overwrite = 0, bool save = true, Action<TreeView> pick = null)
 		{
 			string log = null;
 			bool clicked = false;
+			var end = DateTime.Now.AddSeconds(60);
 			using (AddinHost.Answer(f =>
 			{
-				if (f is RuleForm)
+				if (DateTime.Now > end || (f is RuleForm && clicked))
+					f.Close();   // stuck: end the run instead of hanging
+				else if (f is RuleForm)
 				{
-					if (clicked) return;
 					clicked = true;
 					pick?.Invoke((TreeView)f.Controls["ruleTree"]);
 					f.BeginInvoke(new Action(((Button)f.Controls["okButton"]).PerformClick));
@@ -90,6 +93,7 @@ namespace Becky2Outlook.Tests
 		[Fact]
 		public void IncomingFiltersBecomeReceiveRulesWithConditionsAndExceptions()
 		{
+			host.Logic.MaxRuleConvert = 0;   // as licensed: the cap has its own test
 			Filter("IFilter.def",
 				Block(@"!!!!Inbox\Sub\", "@0:Subject:hello\t", "@0:[body]:本文\t", "@0:*:X-ML: list\t", "@0:To:to@example.jp\t\tI",
 					"@0:Cc:cc@example.jp\t", "@0:From:from@example.jp\t", "@0:Sender:sender@example.jp\t", "@0:Subject:spam\tX", "@0:Subject:unchecked\t"),
@@ -98,6 +102,7 @@ namespace Becky2Outlook.Tests
 			string log = Run(EImportType.INCOMING_RULE, pick: t => { t.Nodes[0].LastNode.Checked = false; t.Nodes[2].Checked = false; });
 
 			Assert.Contains("スキップ：振り分け先のフォルダ [顧客]がありません。", log);
+			Assert.Contains("処理を終了しました", log);
 			var rule = Assert.Single(Rules());
 			Assert.Equal(@"Becky! 受信ルール 受信トレイ\Sub", rule.Name);
 			Assert.Equal(Outlook.OlRuleType.olRuleReceive, rule.RuleType);
@@ -142,7 +147,7 @@ namespace Becky2Outlook.Tests
 			Assert.Contains(@"\送信済みアイテム\S", rules[0].Actions.CopyToFolder.Folder.FolderPath);
 		}
 
-		System.Collections.Generic.List<_TargetFolder> Saved(string addin, Outlook.OlDefaultFolders trigger)
+		List<_TargetFolder> Saved(string addin, Outlook.OlDefaultFolders trigger)
 		{
 			var set = new _AccountRule(Dir(addin), "taro@example.jp");
 			var folder = new _FolderInfo(Store.GetDefaultFolder(trigger));
@@ -156,6 +161,7 @@ namespace Becky2Outlook.Tests
 		[Fact]
 		public void BizFilterRuleSetIsSavedWithNestingAndFlags()
 		{
+			host.Logic.MaxRuleConvert = 0;   // as licensed: at the cap nothing is saved
 			Filter("IFilter.def",
 				Block(@"!!!!Inbox\Sub\", "@0:Subject:a\t\tW", "@1:From:b\t\tI", "@2:[body]:c\t\tR", "@0:[filename]:d\tX\t", "@0:To:e\t", "@0:Subject:unchecked\t"),
 				Block(@"!!!!Inbox\", "$X:1", "@0:Subject:off\t\t"),

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Drawing;
-using System.Text;
 using System.Windows.Forms;
 using CsBecky;
 
@@ -29,7 +28,7 @@ namespace Becky2Outlook
 		public void ConfirmCreateFolder(TreeNode contactRoot, TreeNode contact, TreeNode addrBookRoot, TreeNode addrbook)
 		{
 			int choice = ConfirmDialog.Ask(this, "フォルダ作成の確認",
-				"連絡先フォルダ [" + nodePath(contact) + "] を作成し、[" + nodePath(addrbook) + "] を移行します。", null, ConfirmChoices);
+				"連絡先フォルダ [" + nodePath(contact) + "] を作成し、[" + beckyPath(addrbook) + "] を移行します。", null, ConfirmChoices);
 			if (choice == 1) AddrbookWorker.ConfirmCreateFolder = false;
 			else if (choice != 0) Worker.Terminated = true;
 		}
@@ -92,12 +91,15 @@ namespace Becky2Outlook
 		/// <summary>ノードの位置 (ルートからの Text を \ で結ぶ)</summary>
 		private static string nodePath(TreeNode node)
 		{
-			var path = new StringBuilder(node.Text);
-			for (var p = node.Parent; p != null; p = p.Parent)
-			{
-				path.Insert(0, p.Text + "\\");
-			}
-			return path.ToString();
+			return (node.Parent == null) ? node.Text : nodePath(node.Parent) + "\\" + node.Text;
+		}
+
+		/// <summary>アドレス帳のグループの位置 (ルートはアドレス帳の表示名)</summary>
+		private static string beckyPath(TreeNode node)
+		{
+			var book = node.Tag as Addressbook;
+			string name = (book == null) ? node.Text : book.DisplayName;
+			return (node.Parent == null) ? name : beckyPath(node.Parent) + "\\" + name;
 		}
 
 		private static string oneLine(object value)

@@ -185,7 +185,8 @@ namespace Becky2Outlook
 		}
 
 		/// <summary>
-		/// Returns false once ProcessedVolume exceeds a positive LimitedVolume; with LimitedVolume
+		/// Returns false once ProcessedVolume reaches a positive LimitedVolume while items remain,
+		/// so the run stops after that many items; with LimitedVolume
 		/// zero or negative it always returns true. The progress callback fires only when the
 		/// rounded percentage changes.
 		/// </summary>
@@ -202,7 +203,7 @@ namespace Becky2Outlook
 			bool done = true;
 			if ((0 < processData.LimitedVolume))
 			{
-				done = processData.ProcessedVolume <= processData.LimitedVolume;
+				done = processData.ProcessedVolume < processData.LimitedVolume || processData.TotalVolume <= processData.ProcessedVolume;
 			}
 			return done;
 		}
