@@ -136,15 +136,20 @@ namespace Becky2Outlook.Tests
 				File.WriteAllText(Path.Combine(dir, "folder.lst"), "big.mb\\\r\n");
 				File.WriteAllText(Path.Combine(dir, "big.mb", "MailBox.ini"), "[Account]\r\nName=Big\r\n");
 				for (int i = 1; i <= 14; i++)
-					Directory.CreateDirectory(Path.Combine(dir, "big.mb", "F" + i.ToString("00")));
+					Directory.CreateDirectory(Path.Combine(dir, "big.mb", "P", "F" + i.ToString("00")));
 				using (var host = new AddinHost())
 				{
-					int before = root(host).Folders.Count;
-					string log = runWizard(host, dir, 1);
+					// P is made only on the way to its checked folders, so it does not count.
+					string log = runWizard(host, dir, 1, null, form =>
+					{
+						TreeNode p = ((TreeView)form.Controls["folderTree"]).Nodes[0].Nodes[0];
+						p.Checked = false;
+						foreach (TreeNode f in p.Nodes) f.Checked = true;
+					});
 
 					Assert.Contains("14 件のフォルダーを移行しますライセンス制限により、最大10件まで処理されます。", log);
 					Assert.Contains("処理を中止しました", log);
-					Assert.Equal(10, root(host).Folders.Count - before);
+					Assert.Equal(10, root(host).Folders["P"].Folders.Count);
 				}
 			}
 			finally

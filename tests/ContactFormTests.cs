@@ -82,6 +82,22 @@ namespace Becky2Outlook.Tests
 		}
 
 		[Fact]
+		public void TheAnnouncedCountIsWhatIsImportedBelowAnUncheckedGroup()
+		{
+			using (var host = new AddinHost())
+			{
+				string log = wizard(host, data(), f =>
+				{
+					var friends = ((TreeView)f.Controls.Find("groupTree", true)[0]).Nodes.Cast<TreeNode>().Single(n => n.Text.StartsWith("友人"));
+					friends.Checked = false;
+					friends.Nodes[0].Checked = true;
+				});
+				Assert.Contains("3 件の連絡先情報を移行します", log);
+				Assert.Equal(3, all(contacts(host)).Count());
+			}
+		}
+
+		[Fact]
 		public void ASecondRunSkipsOrUpdatesDuplicateContactsAndCanBeCancelled()
 		{
 			using (var host = new AddinHost())

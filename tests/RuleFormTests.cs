@@ -142,7 +142,7 @@ namespace Becky2Outlook.Tests
 
 			Assert.Contains("ライセンス制限により、最大5件まで処理されます。", log);
 			var rules = Rules();
-			Assert.InRange(rules.Length, 1, 5);
+			Assert.Equal(3, rules.Length);   // the rule that reaches the cap is finished
 			Assert.All(rules, r => Assert.Equal(Outlook.OlRuleType.olRuleSend, r.RuleType));
 			Assert.Contains(@"\送信済みアイテム\S", rules[0].Actions.CopyToFolder.Folder.FolderPath);
 		}
@@ -204,8 +204,9 @@ namespace Becky2Outlook.Tests
 		[Fact]
 		public void ExistingBizFilterTargetIsKeptAndMovedToTheFrontOrReplaced()
 		{
-			Filter("IFilter.def", Block(@"!!!!Inbox\Sub\", "@0:Subject:one\t"), Block(@"!!!!Inbox\", "@0:Subject:b\t"));
-			Run(EImportType.INCOMING_FILTER);
+			// Five nodes: a run that ends exactly at the trial cap still finishes and saves.
+			Filter("IFilter.def", Block(@"!!!!Inbox\Sub\", "@0:Subject:one\t", "@0:Subject:two\t"), Block(@"!!!!Inbox\", "@0:Subject:b\t"));
+			Assert.Contains("処理を終了しました", Run(EImportType.INCOMING_FILTER));
 			Filter("IFilter.def", Block(@"!!!!Inbox\", "@0:Subject:b2\t"));
 
 			Run(EImportType.INCOMING_FILTER, overwrite: 1);
