@@ -93,7 +93,6 @@ namespace Becky2Outlook.Tests
 		[Fact]
 		public void IncomingFiltersBecomeReceiveRulesWithConditionsAndExceptions()
 		{
-			host.Logic.MaxRuleConvert = 0;   // as licensed: the cap has its own test
 			Filter("IFilter.def",
 				Block(@"!!!!Inbox\Sub\", "@0:Subject:hello\t", "@0:[body]:本文\t", "@0:*:X-ML: list\t", "@0:To:to@example.jp\t\tI",
 					"@0:Cc:cc@example.jp\t", "@0:From:from@example.jp\t", "@0:Sender:sender@example.jp\t", "@0:Subject:spam\tX", "@0:Subject:unchecked\t"),
@@ -101,8 +100,8 @@ namespace Becky2Outlook.Tests
 				Block(@"!!!!Inbox\", "@0:Subject:dropped\t"));
 			string log = Run(EImportType.INCOMING_RULE, pick: t => { t.Nodes[0].LastNode.Checked = false; t.Nodes[2].Checked = false; });
 
+			// Unlicensed, the run stops at the trial cap, but the rule that reaches it is finished.
 			Assert.Contains("スキップ：振り分け先のフォルダ [顧客]がありません。", log);
-			Assert.Contains("処理を終了しました", log);
 			var rule = Assert.Single(Rules());
 			Assert.Equal(@"Becky! 受信ルール 受信トレイ\Sub", rule.Name);
 			Assert.Equal(Outlook.OlRuleType.olRuleReceive, rule.RuleType);
@@ -161,29 +160,29 @@ namespace Becky2Outlook.Tests
 		[Fact]
 		public void BizFilterRuleSetIsSavedWithNestingAndFlags()
 		{
-			host.Logic.MaxRuleConvert = 0;   // as licensed: at the cap nothing is saved
-			Filter("IFilter.def",
-				Block(@"!!!!Inbox\Sub\", "@0:Subject:a\t\tW", "@1:From:b\t\tI", "@2:[body]:c\t\tR", "@0:[filename]:d\tX\t", "@0:To:e\t", "@0:Subject:unchecked\t"),
-				Block(@"!!!!Inbox\", "$X:1", "@0:Subject:off\t\t"),
-				Block(@"顧客\", "@0:Subject:x\t\t"));
+			// Two unlicensed runs, each within the trial cap, add to the same saved set.
+			Filter("IFilter.def", Block(@"!!!!Inbox\Sub\", "@0:Subject:a\t\tW", "@1:From:b\t\tI", "@2:[body]:c\t\tR", "@0:To:e\t"));
+			Assert.Contains("処理を終了しました", Run(EImportType.INCOMING_FILTER));
+			Filter("IFilter.def", Block(@"!!!!Inbox\", "$X:1", "@0:[filename]:d\tX\t", "@0:Subject:unchecked\t"), Block(@"顧客\", "@0:Subject:x\t\t"));
 			string log = Run(EImportType.INCOMING_FILTER, pick: t => t.Nodes[0].LastNode.Checked = false);
 
 			Assert.Contains("スキップ：振り分け先のフォルダ [顧客]がありません。", log);
 			var targets = Saved("BizFilter", Outlook.OlDefaultFolders.olFolderInbox);
-			Assert.Equal(new[] { @"!!!!Inbox\Sub", "!!!!Inbox" }, targets.Select(t => t.Name));
-			Assert.EndsWith(@"\受信トレイ\Sub", targets[0].Folder.FolderPath);
-			Assert.False(targets[0].Disabled);
-			Assert.True(targets[1].Disabled);
-			var top = targets[0].TopCondition;
-			Assert.Equal(new[] { "a", "d", "e" }, top.Children.Select(c => ((_Condition)c.Value).Text));
+			Assert.Equal(new[] { "!!!!Inbox", @"!!!!Inbox\Sub" }, targets.Select(t => t.Name));
+			Assert.EndsWith(@"\受信トレイ\Sub", targets[1].Folder.FolderPath);
+			Assert.True(targets[0].Disabled);
+			Assert.False(targets[1].Disabled);
+			var d = Assert.Single(targets[0].TopCondition.Children);
+			Assert.True(((_Condition)d.Value).NotExist);
+			Assert.Equal(new[] { "AttachFileName" }, ((_Condition)d.Value).Keys);
+			var top = targets[1].TopCondition;
+			Assert.Equal(new[] { "a", "e" }, top.Children.Select(c => ((_Condition)c.Value).Text));
 			Assert.Equal(EStrComparisonType.CONTAINS, Cond(top, 0).ComparisonType);
 			Assert.True(Cond(top.Children[0], 0).IgnoreCase);
 			var body = Cond(top.Children[0].Children[0], 0);
 			Assert.True(body.RegExp);
 			Assert.Equal(new[] { "Body" }, body.Keys);
-			Assert.True(Cond(top, 1).NotExist);
-			Assert.Equal(new[] { "AttachFileName" }, Cond(top, 1).Keys);
-			Assert.Equal(EStrComparisonType.EQUAL, Cond(top, 2).ComparisonType);
+			Assert.Equal(EStrComparisonType.EQUAL, Cond(top, 1).ComparisonType);
 		}
 
 		[Fact]
