@@ -108,7 +108,7 @@ namespace Microsoft.Office.Interop.Outlook
 		{
 			foreach (Store s in Stores.List)
 			{
-				var f = s.Root.FindByEntryID(entryID);
+				var f = s.Root.Find(x => x.EntryID == entryID);
 				if (f != null) return f;
 			}
 			return null;
@@ -165,7 +165,7 @@ namespace Microsoft.Office.Interop.Outlook
 		public MAPIFolder GetRootFolder() => Root;
 
 		public MAPIFolder GetDefaultFolder(OlDefaultFolders folderType)
-			=> Root.FindDefault(folderType) ?? throw new COMException("既定のフォルダーがありません: " + folderType);
+			=> Root.Find(f => f.DefaultType == folderType) ?? throw new COMException("既定のフォルダーがありません: " + folderType);
 
 		/// <summary>A fresh copy of the saved rules; changes reach the store on Rules.Save().</summary>
 		public Rules GetRules() => new Rules(this, StoreFileIO.ReadRules(SavedRules, Session));

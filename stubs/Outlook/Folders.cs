@@ -43,23 +43,13 @@ namespace Microsoft.Office.Interop.Outlook
 			ParentFolder = null;
 		}
 
-		internal MAPIFolder FindByEntryID(string entryID)
+		/// <summary>This folder or the first below it that matches, depth first.</summary>
+		internal MAPIFolder Find(Func<MAPIFolder, bool> match)
 		{
-			if (EntryID == entryID) return this;
+			if (match(this)) return this;
 			foreach (var f in Folders.List)
 			{
-				var found = f.FindByEntryID(entryID);
-				if (found != null) return found;
-			}
-			return null;
-		}
-
-		internal MAPIFolder FindDefault(OlDefaultFolders type)
-		{
-			if (DefaultType == type) return this;
-			foreach (var f in Folders.List)
-			{
-				var found = f.FindDefault(type);
+				var found = f.Find(match);
 				if (found != null) return found;
 			}
 			return null;
