@@ -82,6 +82,18 @@ namespace Becky2Outlook.Tests
 		}
 
 		[Fact]
+		public void TopFolderTakesTheEnteredNameAndPrefixesTheGroupsBelowIt()
+		{
+			using (var host = new AddinHost())
+			{
+				wizard(host, data(), f => { check(f, "topFolderCheck"); f.Controls.Find("topFolderText", true)[0].Text = "移行"; check(f, "connectCheck"); });
+				var top = contacts(host).Folders["移行"];
+				Assert.Equal(2, top.Folders["移行/仕事"].Items.Count);
+				Assert.Equal(1, top.Folders["移行/友人"].Folders["移行/友人/学校"].Items.Count);
+			}
+		}
+
+		[Fact]
 		public void TheAnnouncedCountIsWhatIsImportedBelowAnUncheckedGroup()
 		{
 			using (var host = new AddinHost())

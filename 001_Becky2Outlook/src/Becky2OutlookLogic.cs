@@ -388,8 +388,8 @@ namespace Becky2Outlook
 		}
 		/// <summary>
 		/// If no data folder is configured, this keeps asking until a folder containing B2.ini is
-		/// chosen or the dialog is cancelled. On cancel or any exception it returns the settings
-		/// still disabled, so callers must check Setting.Enabled.
+		/// chosen or the dialog is cancelled. On cancel or any exception (logged) it returns the
+		/// settings still disabled, so callers must check Setting.Enabled.
 		/// </summary>
 		public CsBecky.GlobalSettings getSafeBeckyGlobalSettings()
 		{
@@ -443,8 +443,9 @@ namespace Becky2Outlook
 					}
 				} while (bFinish == false);
 			}
-			catch
+			catch (Exception ex)
 			{
+				this.ErrorLog(ex.Message);
 			}
 			return BeckyGlobalSettings;
 		}

@@ -159,7 +159,8 @@ namespace Becky2Outlook
 				flag = this.createFolderOperation(cRoot, this.AddrBookRoot);
 				if(flag)
 				{
-					flag = this.createFolder(this.ContactRoot, cRoot, this.AddrBookRoot);
+					//フォルダ名はアドレス帳ではなくトップフォルダ名 (cRoot.Text) から作る
+					flag = this.createFolder(this.ContactRoot, cRoot, cRoot);
 				}
 				//作成に失敗したものは取り込まないので抜ける
 				if(!flag)

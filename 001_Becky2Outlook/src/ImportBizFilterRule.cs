@@ -332,7 +332,7 @@ namespace Becky2Outlook
 
             string toplevelHeader = new string(' ', parent.Level);
 
-            logMessage(string.Format("{0}ルール [" + parent.Text + "] を処理中...", toplevelHeader));
+            logMessage(string.Format("{0}ルール [{1}] を処理中...", toplevelHeader, parent.Text));
             List < BeckyFilterItem > fitems = parent.Tag as List<BeckyFilterItem>;
             if (null == fitems || 0 == fitems.Count)
             {
@@ -435,7 +435,7 @@ namespace Becky2Outlook
                     string msg = "　登録に失敗しました。無効なルールが含まれているかもしれません。";
                     logMessage(msg);
                     ((AddinLogic)Logic).Logger.put("ルール登録例外" + Environment.NewLine + e.Message, ELogLevel.INFO, "", "");
-                    match = false;
+                    return false;   // 条件が一つ欠けたルールは登録しない
                 }
             }
             return match;

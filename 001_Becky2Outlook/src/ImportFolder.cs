@@ -404,12 +404,12 @@ namespace Becky2Outlook
                 }
                 catch (Exception ex)
                 {
-                    // A failed create logs the error but does not stop the run. The node's Tag is
-                    // left null, so a later child under this node fails the parent lookup and
-                    // terminates.
+                    // A failed create logs the error and stops the run, so the method returns
+                    // false and the folder is neither counted nor used as a parent.
                     mapi = null;
                     this.logMessage("フォルダ[" + moveTargetFolderName + "]を作成時に内部的な問題が発生しました"
                     + System.Environment.NewLine + "エラー：" + ex.Message);
+                    this.Terminated = true;
                 }
                 finally
                 {

@@ -133,7 +133,8 @@ namespace Becky2Outlook
             // The walk starts from the last top-level node and moves backwards through PrevNode.
             // Each call handles one node and schedules the next through setNextStep rather than
             // looping.
-            ImportRuleStack.Push(new ImportRuleData(RootNode.LastNode));
+            if (RootNode.LastNode != null)
+                ImportRuleStack.Push(new ImportRuleData(RootNode.LastNode));
             setNextStep(new Action(this.ImportFolderRule));
         }
 
@@ -422,7 +423,7 @@ namespace Becky2Outlook
             // Each tree level adds one space of indentation to the log line.
             string lv = new string(' ', parent.Level);
 
-            logMessage(String.Format(lv + "ルール [" + parent.Text + "] を処理中..."));
+            logMessage(String.Format("{0}ルール [{1}] を処理中...", lv, parent.Text));
 
             BeckyFilterItem item = parent.Tag as BeckyFilterItem;
             // Only filter items whose command starts with '@' carry a condition. Anything else is
@@ -631,6 +632,8 @@ namespace Becky2Outlook
             // These are released when the run ends, whether it succeeded or was cancelled.
             if (StoreRootFolder != null)
                 SsOutlook.Globals.ReleaseComObject(StoreRootFolder);
+            if (TargetStore != null)
+                SsOutlook.Globals.ReleaseComObject(TargetStore);
             if (StoreRules != null )
                 SsOutlook.Globals.ReleaseComObject(StoreRules);
             if (SessionStore != null)

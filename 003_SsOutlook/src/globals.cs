@@ -203,7 +203,7 @@ namespace SsOutlook
 			new Globals.OutlookPropertyTag
 			{
 				Name = "PR_MESSAGE_DELIVERY_TIME",
-				Code = 0x00060040
+				Code = 0x0E060040
 			},
 			new Globals.OutlookPropertyTag
 			{
@@ -288,12 +288,12 @@ namespace SsOutlook
 			new Globals.OutlookPropertyTag
 			{
 				Name = "PR_ORIGINAL_SENDER_ENTRYID",
-				Code = 0x0079001E
+				Code = 0x005B0102
 			},
 			new Globals.OutlookPropertyTag
 			{
 				Name = "PR_ORIGINAL_SENDER_SEARCH_KEY",
-				Code = 0x300B0102
+				Code = 0x005C0102
 			},
 			new Globals.OutlookPropertyTag
 			{
@@ -318,7 +318,7 @@ namespace SsOutlook
 			new Globals.OutlookPropertyTag
 			{
 				Name = "PR_OWNER_APPT_ID",
-				Code = 0x0062 | (uint)3 << 16
+				Code = (uint)0x0062 << 16 | 3
 			},
 			new Globals.OutlookPropertyTag
 			{
@@ -447,6 +447,10 @@ namespace SsOutlook
 				errmsg = e.Message;
 				b_result = false;
 			}
+			finally
+			{
+				if (subkey != null) subkey.Close();
+			}
 
 			// subkeyが取得できなければ、カレントユーザーの情報を調べる
 			if (b_result == false)
@@ -466,6 +470,10 @@ namespace SsOutlook
 				catch (Exception e)
 				{
 					errmsg = e.Message;
+				}
+				finally
+				{
+					if (subkey != null) subkey.Close();
 				}
 			}
 
