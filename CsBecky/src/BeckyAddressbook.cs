@@ -421,23 +421,23 @@ namespace CsBecky
                 STreeElement ste = new STreeElement(ag);
                 parent.Add(ste);
 
-                String[] banderFolders = Directory.GetDirectories(group_path);
-                foreach (String path in banderFolders)
+                String[] subFolders = Directory.GetDirectories(group_path);
+                foreach (String path in subFolders)
                 {
                     string dirname = Path.GetFileName(path);
                     readAddressGroup(ste, dirname, path);
                 }
 
-                String[] banders = Directory.GetFiles(group_path, "*.bab");
-                if (banders != null && 0 < banders.Length)
+                String[] babFiles = Directory.GetFiles(group_path, "*.bab");
+                if (babFiles != null && 0 < babFiles.Length)
                 {
                     ag.Members = new List<Personal>();
                     List<List<string>> vcards = new List<List<string>>();
-                    foreach (String bander in banders)
+                    foreach (String babFile in babFiles)
                     {
                         // vCards from every .bab file in the folder are pooled into one member
                         // list.
-                        readVcards(ref vcards, bander);
+                        readVcards(ref vcards, babFile);
                     }
 
                     foreach( List<String> vcard in vcards)

@@ -53,7 +53,7 @@ namespace CsBecky
             sr.Close();
             fs.Close();
 
-            List<BeckyFilterItem> lifters = null;
+            List<BeckyFilterItem> filter = null;
             bool bBeginFlag = false;
             // Lines are split on CRLF only; a bare LF stays inside a line.
             foreach (String line in System.Text.RegularExpressions.Regex.Split(data, CR))
@@ -81,7 +81,7 @@ namespace CsBecky
                     }
                     else if (matchRegExp(line, isBegin))
                     {
-                        lifters = new List<BeckyFilterItem>();
+                        filter = new List<BeckyFilterItem>();
                         bBeginFlag = true;
                     }
                 }
@@ -92,41 +92,41 @@ namespace CsBecky
                     {
                         // Empty blocks are dropped; a block never closed by ":End" is also
                         // dropped.
-                        if (0 < lifters.Count)
-                            Filters.Add(lifters);
+                        if (0 < filter.Count)
+                            Filters.Add(filter);
 
-                        lifters = null;
+                        filter = null;
                         bBeginFlag = false;
                         continue;
                     }
 
 
-                    if (bBeginFlag && lifters != null)
+                    if (bBeginFlag && filter != null)
                     {
                         int n = line.IndexOf(':');
                         // Lines with no colon, or a colon at position 0, are ignored.
                         if (n > 0)
                         {
-                            BeckyFilterItem lifter = new BeckyFilterItem();
-                            lifter.Command = line.Substring(0, n);
+                            BeckyFilterItem item = new BeckyFilterItem();
+                            item.Command = line.Substring(0, n);
 
                             String parameter = line.Substring(n + 1);
                             // For these commands a leading "mailbox\" prefix is split off into
                             // MailBox; e.g. "acct\Inbox\Sub" gives MailBox "acct" and parameter
                             // "Inbox\Sub".
-                            if (lifter.Command == "!M" || lifter.Command == "!Y")  // 転送先/分類先環境変数
+                            if (item.Command == "!M" || item.Command == "!Y")  // 転送先/分類先環境変数
                             {
                                 int j = parameter.IndexOf(@"\");
                                 if (0 < j)
                                 {
-                                    lifter.MailBox = parameter.Substring(0, j);
+                                    item.MailBox = parameter.Substring(0, j);
                                     parameter = parameter.Substring(j + 1);
                                 }
                             }
                             // Tab-separated fields become Nodes; a parameter with no tab gives one
                             // element.
-                            lifter.Nodes = parameter.Split('\t');
-                            lifters.Add(lifter);
+                            item.Nodes = parameter.Split('\t');
+                            filter.Add(item);
                         }
                     }
                 } // if (!bBeginFlag) ...
