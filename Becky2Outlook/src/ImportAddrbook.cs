@@ -90,8 +90,7 @@ namespace Becky2Outlook
 		/// </summary>
 		protected override void PreviousExecute()
 		{
-			TreeNode node = this.AddrBookRoot;
-			this.countVolumesInNode(node);
+			this.countVolumesInNode(this.AddrBookRoot);
 			if(0 < this.processData.TotalVolume)
 			{
 				string volumeData = string.Format("{0} 件の連絡先情報を移行します", this.processData.TotalVolume);
@@ -600,8 +599,7 @@ namespace Becky2Outlook
 				string escapedMail	= Becky2OutlookLogic.EscapeDoubleQuote(person.MailAddress);
 				//RESTRICT句で検索を実行してコレクションに格納する
 				string strFilter = string.Format("[Email1Address]=\"{0}\"", escapedMail);
-				object findObj		= oFolder.Items.Find(strFilter);
-				contactItem			= (findObj == null) ? null : findObj as Outlook.ContactItem;
+				contactItem			= oFolder.Items.Find(strFilter) as Outlook.ContactItem;
 				EBehaviorDuplicateContact behDuplicateContact	= this.SkipDuplicateContact;
 				//重複が無ければ重複確認を行わない
 				if(contactItem == null)

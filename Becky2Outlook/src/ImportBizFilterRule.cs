@@ -45,23 +45,19 @@ namespace Becky2Outlook
         private string buildeBizFilterpath()
         {
             string sfpath = null;
-            try
-            {
-                string filter_path = (Logic.localSettings.Data.Option.FilterAddin == 0) ? "BizFilter" : "BizPlus";
+            string filter_path = (Logic.localSettings.Data.Option.FilterAddin == 0) ? "BizFilter" : "BizPlus";
 
-                sfpath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-                sfpath += System.IO.Path.DirectorySeparatorChar + ((AddinLogic)this.Logic).AddinCompany;
-                if (!System.IO.Directory.Exists(sfpath))
-                {
-                    System.IO.Directory.CreateDirectory(sfpath);
-                }
-                sfpath += System.IO.Path.DirectorySeparatorChar + filter_path;
-                if (!System.IO.Directory.Exists(sfpath))
-                {
-                    System.IO.Directory.CreateDirectory(sfpath);
-                }
+            sfpath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+            sfpath += System.IO.Path.DirectorySeparatorChar + this.Logic.AddinCompany;
+            if (!System.IO.Directory.Exists(sfpath))
+            {
+                System.IO.Directory.CreateDirectory(sfpath);
             }
-            catch (System.Exception e) { throw e; }
+            sfpath += System.IO.Path.DirectorySeparatorChar + filter_path;
+            if (!System.IO.Directory.Exists(sfpath))
+            {
+                System.IO.Directory.CreateDirectory(sfpath);
+            }
             return sfpath;
         }
         /// <summary>
@@ -142,7 +138,7 @@ namespace Becky2Outlook
 
                 // The rules are loaded only after both trigger folders are added, because
                 // CurrentRules is looked up by the trigger folder key.
-                this.BizFilterRule.LazyLoad(((AddinLogic)this.Logic).Logger);
+                this.BizFilterRule.LazyLoad(this.Logic.Logger);
                 this.CurrentRules = this.BizFilterRule.FilterRules[this.TriggerFolder];
             }
             catch (System.Exception e)
@@ -183,7 +179,7 @@ namespace Becky2Outlook
                 string msg = "ルールを指定するルートフォルダを特定できません";
 
                 this.logMessage(msg);
-                ((AddinLogic)this.Logic).Logger.put(msg, ELogLevel.INFO, "", "");
+                this.Logic.Logger.put(msg, ELogLevel.INFO, "", "");
                 CancelExit();
             }
         }
@@ -199,7 +195,7 @@ namespace Becky2Outlook
                 "Biz Filter ルールを保存します。よろしいですか？", "保存の確認",
                 MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question))
             {
-                if (false == this.BizFilterRule.Save(((AddinLogic)this.Logic).Logger))
+                if (false == this.BizFilterRule.Save(this.Logic.Logger))
                 {
                     this.logMessage("保存処理に失敗しました");
                 }
@@ -294,7 +290,7 @@ namespace Becky2Outlook
             catch (System.Exception e)
             {
                 string msg = "ルール登録時例外発生" + Environment.NewLine + e.Message;
-                ((AddinLogic)Logic).Logger.put(msg, ELogLevel.INFO, "", "");
+                Logic.Logger.put(msg, ELogLevel.INFO, "", "");
                 this.logMessage("内部的なエラーでルールの登録に失敗しました。処理を中止します。"
                             + Environment.NewLine + "エラー詳細:" + e.Message);
                 this.Terminated = true;
@@ -434,7 +430,7 @@ namespace Becky2Outlook
                 {
                     string msg = "　登録に失敗しました。無効なルールが含まれているかもしれません。";
                     logMessage(msg);
-                    ((AddinLogic)Logic).Logger.put("ルール登録例外" + Environment.NewLine + e.Message, ELogLevel.INFO, "", "");
+                    Logic.Logger.put("ルール登録例外" + Environment.NewLine + e.Message, ELogLevel.INFO, "", "");
                     return false;   // 条件が一つ欠けたルールは登録しない
                 }
             }

@@ -63,8 +63,7 @@ namespace Becky2Outlook
         /// </summary>
         protected override void PreviousExecute()
         {
-            TreeNode beckyRoot = this.BeckyRootNode;
-            this.countupSelectedFolders(beckyRoot);
+            this.countupSelectedFolders(this.BeckyRootNode);
             string msg = string.Format("{0} 件のフォルダーを移行します", this.processData.TotalVolume);
             if (0 < this.processData.LimitedVolume)
             {
@@ -320,7 +319,7 @@ namespace Becky2Outlook
                 catch (Exception e)
                 {
                     string msg = "フォルダ作成確認例外発生" + System.Environment.NewLine + e.Message;
-                    ((AddinLogic)this.Logic).Logger.put(msg, ELogLevel.INFO, "", "");
+                    this.Logic.Logger.put(msg, ELogLevel.INFO, "", "");
                     this.logMessage("内部的な問題が発生したため、処理を中止しました。");
                     this.logMessage(" エラー内容" + e.Message);
                     this.Terminated = true;
@@ -351,7 +350,7 @@ namespace Becky2Outlook
                 catch (Exception e)
                 {
                     string msg = "既存フォルダ重複確認例外発生" + System.Environment.NewLine + e.Message;
-                    ((AddinLogic)this.Logic).Logger.put(msg, ELogLevel.INFO, "", "");
+                    this.Logic.Logger.put(msg, ELogLevel.INFO, "", "");
                     this.logMessage("内部的な問題が発生したため、処理を中止しました。");
                     this.logMessage(" エラー内容" + e.Message);
                     this.Terminated = true;
@@ -419,7 +418,7 @@ namespace Becky2Outlook
             catch (Exception e)
             {
                 string msg = "フォルダ移行例外発生" + System.Environment.NewLine + e.Message;
-                ((AddinLogic)Logic).Logger.put(msg, ELogLevel.INFO, "", "");
+                Logic.Logger.put(msg, ELogLevel.INFO, "", "");
                 this.logMessage("内部的な問題が発生したため、処理を中止します。");
                 this.logMessage(" エラー内容" + e.Message);
                 this.Terminated = true;

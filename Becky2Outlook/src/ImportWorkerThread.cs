@@ -53,10 +53,9 @@ namespace Becky2Outlook
 				{
 					return 0;
 				}
-				double temp_div = TotalVolume;
 				// Rounds to the nearest whole percent: 1 of 3 gives (0.3333 + 0.005) * 100 = 33.8,
 				// truncated to 33; 2 of 3 gives 67.2, so 67. The result is clamped to 0..100.
-				int percent = (int)((((double)ProcessedVolume / temp_div) + 0.005) * 100.0);
+				int percent = (int)((((double)ProcessedVolume / TotalVolume) + 0.005) * 100.0);
 				if( 100 < percent )
 				{
 					percent = 100;

@@ -592,9 +592,7 @@ namespace SsOutlook
 					var obj = accessor.GetProperty(sOutlookPathPropertyTag);
 					if (obj != null)
                     {
-						string sValue;
-
-						sValue = obj.ToString();
+						string sValue = obj.ToString();
 
 						if (!string.IsNullOrEmpty(sValue))
 						{
@@ -658,10 +656,6 @@ namespace SsOutlook
 				// pointer to an ANSI string, so this only holds for string-typed tags. A binary or
 				// numeric tag would be read as an address.
 				ret_val = Marshal.PtrToStringAnsi(new IntPtr(((Globals.SPropValue)Marshal.PtrToStructure(pValue, typeof(Globals.SPropValue))).Value));
-			}
-			catch
-			{
-				throw;
 			}
 			finally
 			{
