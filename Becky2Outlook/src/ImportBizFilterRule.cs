@@ -19,7 +19,7 @@ namespace Becky2Outlook
 {
     public partial class ImportBizFilterRule : ImportRule
     {
-        private const int WM_IMPORT_COMPLETED = 0x705;
+        private const int WM_IMPORT_COMPLETED = WM_USER_STEP5;
 
         /// <summary>
         /// コンストラクタ
@@ -39,13 +39,13 @@ namespace Becky2Outlook
         }
         /// <summary>
         /// Builds the per-user filter data directory under roaming AppData, creating the company
-        /// and add-in folders when absent. The add-in folder is "BizFilter" when FilterAddin is 0
-        /// and "BizPlus" for any other value.
+        /// and add-in folders when absent. The add-in folder is "BizFilter" when FilterAddin is
+        /// BIZ_FILTER and "BizPlus" for any other value.
         /// </summary>
         private string buildeBizFilterpath()
         {
             string sfpath = null;
-            string filter_path = (Logic.localSettings.Data.Option.FilterAddin == 0) ? "BizFilter" : "BizPlus";
+            string filter_path = (Logic.localSettings.Data.Option.FilterAddin == LocalSetting.EFilterAddin.BIZ_FILTER) ? "BizFilter" : "BizPlus";
 
             sfpath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
             sfpath += System.IO.Path.DirectorySeparatorChar + this.Logic.AddinCompany;

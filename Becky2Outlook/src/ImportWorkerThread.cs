@@ -21,12 +21,12 @@ namespace Becky2Outlook
 
 	public partial class ImportWorkerThread
 	{
-		private const int WM_USER_START = 0x0700;
+		internal const int WM_USER_START = 0x0700;
 		private const int WM_USER_STEP1 = 0x0701;
 		private const int WM_USER_STEP2 = 0x0702;
 		private const int WM_USER_STEP3 = 0x0703;
 		private const int WM_USER_STEP4 = 0x0704;
-		private const int WM_USER_STEP5 = 0x0705;
+		protected const int WM_USER_STEP5 = 0x0705;
 		private const int WM_USER_STEP6 = 0x0706;
 		private const int WM_USER_STEP7 = 0x0707;
 		private const int WM_USER_STEP8 = 0x0708;
