@@ -189,7 +189,7 @@ namespace Becky2Outlook
 			form.ShowDialog();
 
 		}
-		public void mailWizerd()
+		public void mailWizard()
 		{
 			if (!this.CheckBeckyIsnotRunning())
 			{

@@ -66,7 +66,7 @@ namespace Becky2Outlook
 
 		public void OnMailWizard(IRibbonControl control)
 		{
-			logic.mailWizerd();
+			logic.mailWizard();
 		}
 
 		/// <summary>

@@ -26,7 +26,7 @@ namespace Becky2Outlook
 		public ImportAddrbook(Becky2OutlookLogic logic, ImportAddrbookForm form, TreeNode contactRoot, string beckyAddrbookFolder, string beckyAddrbook, bool createTopFolder, string topFolder, bool connectFolderName, bool folderOnly, TreeNode root):base(logic, form)
 		{
 			this.ImportAddrbookFolderStack	= new Stack<ImportAddrbookFolderData>();
-			this.ImportMemberStack			= new Stack<ImportMemberDara>();
+			this.ImportMemberStack			= new Stack<ImportMemberData>();
 			this.ContactRoot			= contactRoot;
 			this.BeckyAddrbookFolder	= beckyAddrbookFolder;
 			this.BeckyAddrbook			= beckyAddrbook;
@@ -311,7 +311,7 @@ namespace Becky2Outlook
 					}else
 					{
 						//新フォルダ内で処理する予約をする
-						this.ImportMemberStack.Push(new ImportMemberDara(newFolder, cNode, group, 0));
+						this.ImportMemberStack.Push(new ImportMemberData(newFolder, cNode, group, 0));
 						//次の処理へはクローズ
 						this.setNextStep(new Action(this.ImportAddrbookMember));
 						return;
@@ -328,7 +328,7 @@ namespace Becky2Outlook
 		private void ImportAddrbookMember()
 		{
 			//データを取り出す
-			ImportMemberDara datum = null;
+			ImportMemberData datum = null;
 			try
 			{
 				if(0 < this.ImportMemberStack.Count)
@@ -373,7 +373,7 @@ namespace Becky2Outlook
 				this.Terminated	= true; //次のStepで処理中止へ
 			}
 			//次の連絡先へ行く
-			this.ImportMemberStack.Push(new ImportMemberDara(cFolder, node, group, index + 1));
+			this.ImportMemberStack.Push(new ImportMemberData(cFolder, node, group, index + 1));
 			//処理を継続する(フォルダ処理にはもどらない)
 			this.setNextStep(new Action(this.ImportAddrbookMember));//監視freeze考慮
 		}
@@ -789,9 +789,9 @@ namespace Becky2Outlook
 			/// <summary>
 			/// アドレス帳処理用の記憶情報クラス
 			/// </summary>
-			private partial class ImportMemberDara
+			private partial class ImportMemberData
 			{
-				public ImportMemberDara(TreeNode contact, TreeNode addrbook, AddressGroup group, int index)
+				public ImportMemberData(TreeNode contact, TreeNode addrbook, AddressGroup group, int index)
 				{
 					this.Group	= group;
 					this.Index	= index;

@@ -32,7 +32,7 @@ namespace Becky2Outlook
             // The rule set is keyed to the target account's SMTP address, so rules loaded and
             // saved here belong to that account only.
             string   accountSmtp = olTarget.SmtpAddress;
-            string   filter_folder_path = buildeBizFilterpath();
+            string   filter_folder_path = buildBizFilterPath();
             filter_folder_path = _FolderRule.filterDataPath(filter_folder_path);
 
             this.BizFilterRule = new _AccountRule(filter_folder_path, accountSmtp);
@@ -42,7 +42,7 @@ namespace Becky2Outlook
         /// and add-in folders when absent. The add-in folder is "BizFilter" when FilterAddin is
         /// BIZ_FILTER and "BizPlus" for any other value.
         /// </summary>
-        private string buildeBizFilterpath()
+        private string buildBizFilterPath()
         {
             string sfpath = null;
             string filter_path = (Logic.localSettings.Data.Option.FilterAddin == LocalSetting.EFilterAddin.BIZ_FILTER) ? "BizFilter" : "BizPlus";
@@ -447,7 +447,7 @@ namespace Becky2Outlook
                 bkFilter.ComparisonType = EStrComparisonType.CONTAINS;
             }
             bkFilter.IgnoreCase = 0 <= nodes[2].IndexOf('I');
-            bkFilter.Keys = bkKeysToBixFilterKeys(keys);
+            bkFilter.Keys = bkKeysToBizFilterKeys(keys);
             bkFilter.MatchType = EStrMatchType.MATCH_ANY;
             bkFilter.NotExist = 0 <= nodes[1].IndexOf('X');
             bkFilter.RegExp = 0 <= nodes[2].IndexOf('R');
@@ -460,7 +460,7 @@ namespace Becky2Outlook
         /// Maps the two bracketed pseudo-keys to their Body and AttachFileName equivalents. Every
         /// other comma-separated key, header names included, passes through unchanged.
         /// </summary>
-        private List<string> bkKeysToBixFilterKeys(string keys)
+        private List<string> bkKeysToBizFilterKeys(string keys)
         {
             string[] bkkeys = keys.Split(',');
             List<string> bfKeys = new List<string>();

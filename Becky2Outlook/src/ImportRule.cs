@@ -146,13 +146,13 @@ namespace Becky2Outlook
                 return;
             }
 
-            ImportRuleData popedData = null;
+            ImportRuleData poppedData = null;
             try
             {
-                popedData = ImportRuleStack.Pop();
+                poppedData = ImportRuleStack.Pop();
             }
-            catch { popedData = null; }
-            if (Terminated || popedData == null)
+            catch { poppedData = null; }
+            if (Terminated || poppedData == null)
             {
                 CancelExit();
                 return;
@@ -160,7 +160,7 @@ namespace Becky2Outlook
 
 
             // まず処理して
-            TreeNode folderNode = popedData.Node;
+            TreeNode folderNode = poppedData.Node;
             if (!importFolderRule(folderNode))
             {
                 CancelExit();
@@ -513,7 +513,7 @@ namespace Becky2Outlook
             return retVal;
         }
 
-        private bool createOutlookRule(TreeNode folderNode, bool IsIncomming)
+        private bool createOutlookRule(TreeNode folderNode, bool IsIncoming)
         {
             return true;
         }

@@ -24,7 +24,7 @@ namespace Becky2Outlook
 		}
 
 		private Stack<ImportAddrbookFolderData> ImportAddrbookFolderStack;
-		private Stack<ImportMemberDara> ImportMemberStack;
+		private Stack<ImportMemberData> ImportMemberStack;
 		private TreeNode ContactRoot;
 		private TreeNode AddrBookRoot;
 		private TreeNode TopContact;
@@ -47,7 +47,7 @@ namespace Becky2Outlook
 			public int Index;
 		}
 
-		private partial class ImportMemberDara
+		private partial class ImportMemberData
 		{
 			public TreeNode Contact;
 			public TreeNode Addrbook;
